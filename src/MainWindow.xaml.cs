@@ -147,7 +147,7 @@ public partial class MainWindow : Window
             {
                 s.Position = 0;
                 using var bmp = new System.Drawing.Bitmap(s);
-                return Icon.FromHandle(bmp.GetHicon());
+                return System.Drawing.Icon.FromHandle(bmp.GetHicon());
             }
         }
         catch { return null; }
