@@ -51,9 +51,9 @@ namespace MiNube.Desktop.Services
                 return false;
             }
             response.EnsureSuccessStatusCode();
-            var auth = await response.Content.ReadFromJsonAsync<AuthResponseDto>(_json);
-            AplicarSesion(auth!);
-            Email = string.IsNullOrEmpty(auth!.Email) ? email : auth.Email;
+            var auth = (await response.Content.ReadFromJsonAsync<AuthResponseDto>(_json))!;
+            AplicarSesion(auth);
+            Email = auth.Email;
             Log.Info($"Sesión iniciada: {Email}", nameof(LoginAsync));
             return true;
         }
