@@ -22,7 +22,6 @@ namespace MiNube.Desktop.Services
             PropertyNameCaseInsensitive = true
         };
 
-        private string? _token;
         private string? _refreshToken;
         private DateTimeOffset _expira = DateTimeOffset.MinValue;
         private Func<Task>? _onRefreshSuccess;
@@ -74,8 +73,8 @@ namespace MiNube.Desktop.Services
             return true;
         }
 
-        public bool TokenEstaPorExpirar() =>
-            _token == null || _expira < DateTimeOffset.UtcNow.AddMinutes(2);
+        // Sin sesión, _expira sigue en MinValue: cuenta como por expirar.
+        public bool TokenEstaPorExpirar() => _expira < DateTimeOffset.UtcNow.AddMinutes(2);
 
         public async Task<bool> PingAsync()
         {
@@ -152,6 +151,7 @@ namespace MiNube.Desktop.Services
             var init = await LeerAsync<UploadInitResponse>(() => HttpClient.PostAsJsonAsync("api/uploads/init",
                 new { nombreOriginal, tamañoBytes = total, tamañoChunk = TamañoChunk, carpetaId }));
 
+            var rutaUpload = $"api/uploads/{Uri.EscapeDataString(init.UploadId)}";
             var buffer = new byte[TamañoChunk];
             long enviados = 0;
             for (int indice = 0; indice < init.TotalChunks; indice++)
@@ -161,13 +161,13 @@ namespace MiNube.Desktop.Services
                 while (n < buffer.Length && (leidos = await archivo.ReadAsync(buffer.AsMemory(n))) > 0)
                     n += leidos;
 
-                var url = $"api/uploads/{Uri.EscapeDataString(init.UploadId)}/chunks/{indice}";
+                var url = $"{rutaUpload}/chunks/{indice}";
                 using var response = await EnviarAsync(() => HttpClient.PutAsync(url, new ByteArrayContent(buffer, 0, n)));
                 enviados += n;
                 progreso?.Invoke(enviados, total);
             }
 
-            var subido = await LeerAsync<ArchivoDto>(() => HttpClient.PostAsync($"api/uploads/{Uri.EscapeDataString(init.UploadId)}/complete", null));
+            var subido = await LeerAsync<ArchivoDto>(() => HttpClient.PostAsync($"{rutaUpload}/complete", null));
             Log.Info($"Subido {nombreOriginal} ({total} bytes, {init.TotalChunks} chunk(s))", nameof(SubirArchivoChunkedAsync));
             return subido;
         }
@@ -199,7 +199,6 @@ namespace MiNube.Desktop.Services
 
         private void AplicarSesion(AuthResponseDto auth)
         {
-            _token = auth.Token;
             _refreshToken = auth.RefreshToken;
             _expira = LeerExpiracion(auth.Token);
             HttpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", auth.Token);
