@@ -91,13 +91,12 @@ public partial class MainWindow : Window
                     if (creds.HasValue)
                     {
                         Log.Info("🔄 Intentando re-login automático...", ".ctor");
-                        // A fresh ApiService is used only to test the saved credentials. This
-                        // window keeps its own _api instance.
-                        var nuevoApi = new ApiService();
-                        if (await nuevoApi.LoginAsync(creds.Value.email, creds.Value.password))
+                        // The saved credentials sign this window's own _api in again, so the
+                        // sync goes on with the new session.
+                        if (await _api.LoginAsync(creds.Value.email, creds.Value.password))
                         {
                             Log.Info("✅ Re-login automático exitoso", ".ctor");
-                            Application.Current.Shutdown();
+                            ActualizarEstado("Sesión renovada automáticamente");
                             return;
                         }
                         else
@@ -411,9 +410,11 @@ private async Task AutoSyncSilenciosaAsync()
             }
         }
     }
-    catch (Exception)
+    catch (Exception ex)
     {
-        // Silencioso: no molestar al usuario
+        // Sin diálogos para no molestar al usuario: queda en el log y en la barra de estado
+        Log.Error("Error en autosync", ex, nameof(AutoSyncSilenciosaAsync));
+        ActualizarEstado("❌ Error en autosync (ver log)");
     }
     finally
     {
@@ -906,10 +907,12 @@ private async Task<(int bajados, int subidos, int eliminados)> SincronizarRaizAs
         if (enLocal && !enCloud && !enManifest)
         {
             // Primero verificar si el archivo fue renombrado (mismo tamaño y extensión, nombre diferente)
-            var posibleRenombre = archivosCloud.Values.FirstOrDefault(c =>
-                c.TamañoOriginalBytes == fi.Length &&
-                Path.GetExtension(c.NombreOriginal).ToLowerInvariant() == Path.GetExtension(rel).ToLowerInvariant() &&
-                !manifest.ContainsKey(c.NombreOriginal)); // Antes no existía en manifest
+            // The cloud file is looked up by its relative key, as the manifest stores it. One that
+            // is in the manifest or also present locally is a different file, not the old name.
+            var posibleRenombre = archivosCloud.FirstOrDefault(kv =>
+                kv.Value.TamañoOriginalBytes == fi.Length &&
+                Path.GetExtension(kv.Value.NombreOriginal).ToLowerInvariant() == Path.GetExtension(rel).ToLowerInvariant() &&
+                !manifest.ContainsKey(kv.Key) && !archivosLocal.ContainsKey(kv.Key)).Value; // Antes no existía en manifest
             
             if (posibleRenombre != null)
             {

@@ -66,11 +66,12 @@ namespace MiNube.Desktop.Services
         /// <summary>Descarga e instala la actualización mediante un script externo</summary>
         public async Task<bool> DescargarEInstalarAsync(UpdateInfo update, IProgress<double>? progreso = null)
         {
+            string? tempDir = null, extractDir = null;
             try
             {
                 Log.Info($"Descargando actualización {update.Version}...", nameof(DescargarEInstalarAsync));
 
-                var tempDir = Path.Combine(Path.GetTempPath(), $"MiNubeUpdate_{Guid.NewGuid():N}");
+                tempDir = Path.Combine(Path.GetTempPath(), $"MiNubeUpdate_{Guid.NewGuid():N}");
                 Directory.CreateDirectory(tempDir);
 
                 var tempPath = Path.Combine(tempDir, $"MiNube-{update.Version}.zip");
@@ -133,13 +134,14 @@ namespace MiNube.Desktop.Services
                 if (!hash.Equals(update.HashSHA256, StringComparison.OrdinalIgnoreCase))
                 {
                     Log.Error($"Hash mismatch: esperado {update.HashSHA256}, obtenido {hash}", null, nameof(DescargarEInstalarAsync));
+                    Directory.Delete(tempDir, true);
                     return false;
                 }
                 
                 Log.Info("✅ Hash verificado correctamente", nameof(DescargarEInstalarAsync));
 
                 // Descomprimir
-                var extractDir = Path.Combine(Path.GetTempPath(), $"MiNubeExtract_{Guid.NewGuid():N}");
+                extractDir = Path.Combine(Path.GetTempPath(), $"MiNubeExtract_{Guid.NewGuid():N}");
                 if (Directory.Exists(extractDir))
                     Directory.Delete(extractDir, true);
                     
@@ -203,6 +205,9 @@ exit
             catch (Exception ex)
             {
                 Log.Error("Error descargando/instalando actualización", ex, nameof(DescargarEInstalarAsync));
+                // Lo descargado o descomprimido ya no sirve: se borra para no acumular copias
+                foreach (var dir in new[] { tempDir, extractDir })
+                    try { if (dir != null && Directory.Exists(dir)) Directory.Delete(dir, true); } catch { }
                 return false;
             }
         }
