@@ -6,6 +6,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using MiNube.Desktop.Models;
 using Application = System.Windows.Application;
 
 namespace MiNube.Desktop.Services
