@@ -150,8 +150,8 @@ namespace MiNube.Desktop.Services
                 Log.Info($"Archivos descomprimidos en: {extractDir}", nameof(DescargarEInstalarAsync));
 
                 // Preparar script de actualización
-                var appFolder = Process.GetCurrentProcess().MainModule?.FileName;
-                var appDirectory = Path.GetDirectoryName(appFolder)!;
+                var exePath = Process.GetCurrentProcess().MainModule?.FileName;
+                var appDirectory = Path.GetDirectoryName(exePath)!;
 
                 // Sustituir config.json por config.production.json si cambia el ApiBaseUrl
                 ActualizarConfigSiEsNecesario(extractDir);
@@ -175,7 +175,7 @@ echo.
 echo ✅ Actualización completada
 echo Reiniciando MiNube...
 timeout /t 2 /nobreak >nul
-start """" ""{appFolder}""
+start """" ""{exePath}""
 
 echo.
 echo Limpiando archivos temporales...
