@@ -32,7 +32,7 @@ public partial class MainWindow : Window
     private DispatcherTimer? _pullTimer;
 
     private readonly HashSet<string> _archivosIgnorados = new(StringComparer.OrdinalIgnoreCase);
-    private Dictionary<string, Dictionary<string, Models.ManifestEntry>> _manifesto = new(StringComparer.OrdinalIgnoreCase);
+    private Dictionary<string, Dictionary<string, ManifestEntry>> _manifesto = new(StringComparer.OrdinalIgnoreCase);
     private readonly UpdateService _updateService;
     private int _deviceId;
     private readonly ApiService _api;
@@ -1134,7 +1134,7 @@ private async Task RecursivoCarpetasAsync(int? padreId, string prefijo, Dictiona
 
 private void VerLog_Click(object sender, RoutedEventArgs e)
 {
-    Process.Start("notepad.exe", MiNube.Desktop.Services.Log.RutaActual);
+    Process.Start("notepad.exe", Log.RutaActual);
 }
 
 private async Task EscribirArchivoLocalAsync(string ruta, byte[] bytes)

@@ -294,12 +294,12 @@ exit
             // Intentar leer de version.txt (método principal)
             try
             {
-                var exeDir = System.IO.Path.GetDirectoryName(
-                    System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName) ?? "";
-                var versionTxt = System.IO.Path.Combine(exeDir, "version.txt");
-                if (System.IO.File.Exists(versionTxt))
+                var exeDir = Path.GetDirectoryName(
+                    Process.GetCurrentProcess().MainModule?.FileName) ?? "";
+                var versionTxt = Path.Combine(exeDir, "version.txt");
+                if (File.Exists(versionTxt))
                 {
-                    var v = System.IO.File.ReadAllText(versionTxt).Trim();
+                    var v = File.ReadAllText(versionTxt).Trim();
                     if (!string.IsNullOrEmpty(v))
                     {
                         Log.Info($"📋 Versión leída desde version.txt: {v}", nameof(GetVersionActual));
